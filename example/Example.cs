@@ -1,5 +1,4 @@
 using System;
-using SharePointLib;
 
 namespace SharePointLib.Example
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
-using SharePointLib;
 using SharePointLib.StandIn;
 using Xunit;
 
@@ -18,7 +17,7 @@ namespace SharePointLib.Tests
     /// </summary>
     public class DORRAVELSharePointTests : IDisposable
     {
-        private readonly List<SharePointStandIn> sites = new List<SharePointStandIn>();
+        private SharePointStandIn standIn;
         private readonly string tempDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly DORRAVELSharePoint sharePoint = new DORRAVELSharePoint();
         private Timer answer;
@@ -44,11 +43,10 @@ namespace SharePointLib.Tests
         {
             Directory.CreateDirectory(Path.Combine(tempDirectory, "site", "Shared Documents", "Forms"));
             File.WriteAllText(Path.Combine(tempDirectory, "site", "Shared Documents", "Forms", "AllItems.aspx"), "view");
-            SharePointStandIn site = new SharePointStandIn(Path.Combine(tempDirectory, "site"), FreePort(),
+            standIn = new SharePointStandIn(Path.Combine(tempDirectory, "site"), FreePort(),
                 new Dictionary<string, string> { { "alice", "secret" } }, anonymous, 1000);
-            site.Start();
-            sites.Add(site);
-            return site.Address + "Shared%20Documents/Forms/AllItems.aspx";
+            standIn.Start();
+            return standIn.Address + "Shared%20Documents/Forms/AllItems.aspx";
         }
 
         private string Stored(string name)
@@ -102,7 +100,10 @@ namespace SharePointLib.Tests
         public void Dispose()
         {
             StopAnswering();
-            sites.ForEach(site => site.Stop());
+            if (standIn != null)
+            {
+                standIn.Stop();
+            }
             Directory.Delete(tempDirectory, true);
         }
 
