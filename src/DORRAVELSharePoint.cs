@@ -95,11 +95,13 @@ namespace SharePointLib
                 if (statusCode == HttpStatusCode.Found)
                 {
                     redirectUrl = response.Headers.Get("Location");
+                    response.Close();
                     reuest = (HttpWebRequest)WebRequest.Create(redirectUrl);
                     reuest.Credentials = CredentialCache.DefaultNetworkCredentials;
                     response = (HttpWebResponse)reuest.GetResponse();
                     statusCode = response.StatusCode;
                 }
+                response.Close();
                 // Any 1xx or 2xx status in this list counts as reachable.
                 List<HttpStatusCode> codeList = new List<HttpStatusCode>()
                 {
@@ -116,6 +118,7 @@ namespace SharePointLib
                     objSPError.ErrID = ErrorID.S1;
                     return true;
                 }
+                objSPError.ErrID = ErrorID.E1;
             }
             catch (WebException webExHttp)
             {
@@ -205,11 +208,13 @@ namespace SharePointLib
                 if (statusCode == HttpStatusCode.Found)
                 {
                     redirectUrl = response.Headers.Get("Location");
+                    response.Close();
                     reuest = (HttpWebRequest)WebRequest.Create(redirectUrl);
                     reuest.Credentials = CredentialCache.DefaultNetworkCredentials;
                     response = (HttpWebResponse)reuest.GetResponse();
                     statusCode = response.StatusCode;
                 }
+                response.Close();
                 List<HttpStatusCode> codeList = new List<HttpStatusCode>()
                 {
                     HttpStatusCode.Continue , HttpStatusCode.SwitchingProtocols,
@@ -225,6 +230,7 @@ namespace SharePointLib
                     objSPError.ErrID = ErrorID.S2;
                     return true;
                 }
+                objSPError.ErrID = ErrorID.E2;
             }
             catch (WebException webExHttp)
             {
@@ -410,9 +416,10 @@ namespace SharePointLib
                 {
                     statusCode = response.StatusDescription;
                 }
-                // Success is decided by the exact status description text. Only "CREATED" and "OK"
-                // count.
-                if (statusCode == "CREATED" || statusCode == "OK")
+                // Success is decided by the status description text, in any case. Only "CREATED" and
+                // "OK" count.
+                if (string.Equals(statusCode, "CREATED", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(statusCode, "OK", StringComparison.OrdinalIgnoreCase))
                 {
                     objSPError.ErrID = ErrorID.S2;
                     return 0;
@@ -611,7 +618,8 @@ namespace SharePointLib
             {
                 statusCode = response.StatusDescription;
             }
-            if (statusCode == "CREATED" || statusCode == "OK")
+            if (string.Equals(statusCode, "CREATED", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(statusCode, "OK", StringComparison.OrdinalIgnoreCase))
             {
                 objSPError.ErrID = ErrorID.S2;
                 return 0;
@@ -688,6 +696,7 @@ namespace SharePointLib
                 request.Credentials = objNetworkCredential;
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string statusCode = response.StatusDescription;
+                response.Close();
                 if (statusCode == "OK")
                 {
                     return true;
@@ -753,11 +762,13 @@ namespace SharePointLib
                 if (statusCode == HttpStatusCode.Found)
                 {
                     redirectUrl = response.Headers.Get("Location");
+                    response.Close();
                     reuest = (HttpWebRequest)WebRequest.Create(redirectUrl);
                     reuest.Credentials = objNetworkCredential;
                     response = (HttpWebResponse)reuest.GetResponse();
                     statusCode = response.StatusCode;
                 }
+                response.Close();
                 List<HttpStatusCode> codeList = new List<HttpStatusCode>()
                 {
                     HttpStatusCode.Continue , HttpStatusCode.SwitchingProtocols,

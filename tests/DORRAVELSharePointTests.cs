@@ -118,6 +118,15 @@ namespace SharePointLib.Tests
             Assert.Equal(ErrorID.S1, sharePoint.GetErrorID());
             Assert.Equal("接続成功", sharePoint.GetErrorMessage());
             Assert.Equal(0, dialogsShown);
+
+            // Both the probe and the check with settled credentials release their connections, so
+            // later calls to the same site don't wait for a free one.
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal(1, sharePoint.ConnectTest(Uri.EscapeDataString(site), IntPtr.Zero));
+                sharePoint.setCreNull();
+                Assert.Equal(1, sharePoint.ConnectTest(Uri.EscapeDataString(site), IntPtr.Zero));
+            }
         }
 
         [Fact]
@@ -152,6 +161,8 @@ namespace SharePointLib.Tests
             Assert.Equal("Upload成功", sharePoint.GetErrorMessage());
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Stored("report.txt")));
 
+            // The probe runs again and releases its connection before the PUT.
+            sharePoint.setCreNull();
             Assert.Equal(0, sharePoint.Upload(site, LocalFile("report.txt", new byte[] { 4, 5 }), IntPtr.Zero));
             Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Stored("report.txt")));
 
