@@ -4,12 +4,9 @@ using System.Net;
 using System.Text;
 using System.Web;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.AccessControl;
-using System.Runtime.Remoting.Messaging;
 
 namespace SharePointLib
 {
@@ -44,8 +41,8 @@ namespace SharePointLib
         /// Shared documents folder with a trailing backslash, so file names can be appended
         /// directly. UploadFile writes its "temp_" copies here, and DeleteTempFiles removes them.
         /// </summary>
-        private static string destinationDirectory = System.Environment.GetFolderPath(
-            System.Environment.SpecialFolder.CommonDocuments) + "\\";
+        private static string destinationDirectory = Environment.GetFolderPath(
+            Environment.SpecialFolder.CommonDocuments) + "\\";
         /// <summary>
         /// Null means no credential has been settled yet. The next Upload or ConnectTest then
         /// probes with the Windows login before it shows the login dialog.
@@ -125,7 +122,7 @@ namespace SharePointLib
                 switch (webExHttp.Status)
                 {
                     case WebExceptionStatus.ProtocolError:
-                        if ((HttpWebResponse)webExHttp.Response != null)
+                        if (webExHttp.Response != null)
                         {
                             // The numeric status is read from the first parenthesised part of the
                             // exception message. For example "The remote server returned an error:
@@ -237,7 +234,7 @@ namespace SharePointLib
                 switch (webExHttp.Status)
                 {
                     case WebExceptionStatus.ProtocolError:
-                        if ((HttpWebResponse)webExHttp.Response != null)
+                        if (webExHttp.Response != null)
                         {
                             int eCode = Convert.ToInt32(webExHttp.Message.Substring(
                                 webExHttp.Message.IndexOf("(") + 1,
@@ -370,7 +367,7 @@ namespace SharePointLib
             }
 
             string fileName = Path.GetFileName(strFilePath);
-            byte[] resBytes = System.IO.File.ReadAllBytes(strFilePath);
+            byte[] resBytes = File.ReadAllBytes(strFilePath);
             if (resBytes == null)
             {
                 objSPError.ErrID = ErrorID.E2;
@@ -436,7 +433,7 @@ namespace SharePointLib
                 switch (webExHttp.Status)
                 {
                     case WebExceptionStatus.ProtocolError:
-                        if ((HttpWebResponse)webExHttp.Response != null)
+                        if (webExHttp.Response != null)
                         {
                             int eCode = Convert.ToInt32(webExHttp.Message.Substring(
                                 webExHttp.Message.IndexOf("(") + 1,
@@ -532,7 +529,7 @@ namespace SharePointLib
         private int UploadFile(string strServerAddr, string strFilePath)
         {
             HttpWebRequest request = null;
-            byte[] resBytes = System.IO.File.ReadAllBytes(strFilePath);
+            byte[] resBytes = File.ReadAllBytes(strFilePath);
             string fileName = Path.GetFileName(strFilePath);
             string url = string.Empty;
             if (!string.IsNullOrEmpty(fileName))
@@ -584,7 +581,7 @@ namespace SharePointLib
                             // The local file is copied under the free numbered name and its bytes
                             // are read back for the PUT.
                             File.Copy(strFilePath, resultDefaultPath, true);
-                            resBytes = System.IO.File.ReadAllBytes(resultDefaultPath);
+                            resBytes = File.ReadAllBytes(resultDefaultPath);
                             url = strServerAddr + "/" + resultFileName;
                             break;
                         }
@@ -791,7 +788,7 @@ namespace SharePointLib
                 switch (webExHttp.Status)
                 {
                     case WebExceptionStatus.ProtocolError:
-                        if ((HttpWebResponse)webExHttp.Response != null)
+                        if (webExHttp.Response != null)
                         {
                             int eCode = Convert.ToInt32(webExHttp.Message.Substring(
                                 webExHttp.Message.IndexOf("(") + 1,
@@ -907,8 +904,7 @@ namespace SharePointLib
                 objSPError.ErrID = ErrorID.E2;
                 return -1;
             }
-            int ret = _Upload(paramaAddress, strFilePath, hWnd);
-            return ret;
+            return _Upload(paramaAddress, strFilePath, hWnd);
         }
 
         public ErrorID GetErrorID()
