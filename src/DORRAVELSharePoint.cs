@@ -80,22 +80,22 @@ namespace SharePointLib
         {
             try
             {
-                HttpWebRequest reuest = (HttpWebRequest)WebRequest.Create(serverAddress);
-                reuest.Credentials = CredentialCache.DefaultNetworkCredentials;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serverAddress);
+                request.Credentials = CredentialCache.DefaultNetworkCredentials;
                 // Redirects are turned off here so one 302 can be followed by hand with a fresh
                 // request that carries the same credentials. Only a single hop is handled this
                 // way.
-                reuest.AllowAutoRedirect = false;
-                HttpWebResponse response = (HttpWebResponse)reuest.GetResponse();
+                request.AllowAutoRedirect = false;
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string redirectUrl = string.Empty;
                 var statusCode = response.StatusCode;
                 if (statusCode == HttpStatusCode.Found)
                 {
                     redirectUrl = response.Headers.Get("Location");
                     response.Close();
-                    reuest = (HttpWebRequest)WebRequest.Create(redirectUrl);
-                    reuest.Credentials = CredentialCache.DefaultNetworkCredentials;
-                    response = (HttpWebResponse)reuest.GetResponse();
+                    request = (HttpWebRequest)WebRequest.Create(redirectUrl);
+                    request.Credentials = CredentialCache.DefaultNetworkCredentials;
+                    response = (HttpWebResponse)request.GetResponse();
                     statusCode = response.StatusCode;
                 }
                 response.Close();
@@ -196,19 +196,19 @@ namespace SharePointLib
         {
             try
             {
-                HttpWebRequest reuest = (HttpWebRequest)WebRequest.Create(serverAddress);
-                reuest.Credentials = CredentialCache.DefaultNetworkCredentials;
-                reuest.AllowAutoRedirect = false;
-                HttpWebResponse response = (HttpWebResponse)reuest.GetResponse();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serverAddress);
+                request.Credentials = CredentialCache.DefaultNetworkCredentials;
+                request.AllowAutoRedirect = false;
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string redirectUrl = string.Empty;
                 var statusCode = response.StatusCode;
                 if (statusCode == HttpStatusCode.Found)
                 {
                     redirectUrl = response.Headers.Get("Location");
                     response.Close();
-                    reuest = (HttpWebRequest)WebRequest.Create(redirectUrl);
-                    reuest.Credentials = CredentialCache.DefaultNetworkCredentials;
-                    response = (HttpWebResponse)reuest.GetResponse();
+                    request = (HttpWebRequest)WebRequest.Create(redirectUrl);
+                    request.Credentials = CredentialCache.DefaultNetworkCredentials;
+                    response = (HttpWebResponse)request.GetResponse();
                     statusCode = response.StatusCode;
                 }
                 response.Close();
@@ -408,15 +408,15 @@ namespace SharePointLib
                         reqStream.Write(resBytes, 0, resBytes.Length);
                     }
                 }
-                string statusCode = string.Empty;
+                string statusDescription = string.Empty;
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    statusCode = response.StatusDescription;
+                    statusDescription = response.StatusDescription;
                 }
                 // Success is decided by the status description text, in any case. Only "CREATED" and
                 // "OK" count.
-                if (string.Equals(statusCode, "CREATED", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(statusCode, "OK", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(statusDescription, "CREATED", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(statusDescription, "OK", StringComparison.OrdinalIgnoreCase))
                 {
                     objSPError.ErrID = ErrorID.S2;
                     return 0;
@@ -610,13 +610,13 @@ namespace SharePointLib
                     reqStream.Write(resBytes, 0, resBytes.Length);
                 }
             }
-            string statusCode = string.Empty;
+            string statusDescription = string.Empty;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
-                statusCode = response.StatusDescription;
+                statusDescription = response.StatusDescription;
             }
-            if (string.Equals(statusCode, "CREATED", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(statusCode, "OK", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(statusDescription, "CREATED", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(statusDescription, "OK", StringComparison.OrdinalIgnoreCase))
             {
                 objSPError.ErrID = ErrorID.S2;
                 return 0;
@@ -658,14 +658,14 @@ namespace SharePointLib
         {
             try
             {
-                HashAlgorithm md5HashProvider = HashAlgorithm.Create();
+                HashAlgorithm hashAlgorithm = HashAlgorithm.Create();
                 // local compute hash
                 FileStream hashUploadStream = new FileStream(uploadFileName, FileMode.Open);
-                Byte[] hashCodeUploadBytes = md5HashProvider.ComputeHash(hashUploadStream);
+                Byte[] hashCodeUploadBytes = hashAlgorithm.ComputeHash(hashUploadStream);
                 hashUploadStream.Close();
                 // downloaded file compute hash
                 FileStream hashDownloadStream = new FileStream(destinationPath, FileMode.Open);
-                Byte[] hashCodeDownloadBytes = md5HashProvider.ComputeHash(hashDownloadStream);
+                Byte[] hashCodeDownloadBytes = hashAlgorithm.ComputeHash(hashDownloadStream);
                 hashDownloadStream.Close();
                 if (BitConverter.ToString(hashCodeUploadBytes) == BitConverter.ToString(hashCodeDownloadBytes))
                 {
@@ -692,9 +692,9 @@ namespace SharePointLib
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_ServerAddr);
                 request.Credentials = objNetworkCredential;
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                string statusCode = response.StatusDescription;
+                string statusDescription = response.StatusDescription;
                 response.Close();
-                if (statusCode == "OK")
+                if (statusDescription == "OK")
                 {
                     return true;
                 }
@@ -750,19 +750,19 @@ namespace SharePointLib
                 }
                 // Brings the caller's window to the front after the login dialog.
                 SetForegroundWindow(hWnd);
-                HttpWebRequest reuest = (HttpWebRequest)WebRequest.Create(strServerAddr);
-                reuest.Credentials = objNetworkCredential;
-                reuest.AllowAutoRedirect = false;
-                HttpWebResponse response = (HttpWebResponse)reuest.GetResponse();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strServerAddr);
+                request.Credentials = objNetworkCredential;
+                request.AllowAutoRedirect = false;
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string redirectUrl = string.Empty;
                 var statusCode = response.StatusCode;
                 if (statusCode == HttpStatusCode.Found)
                 {
                     redirectUrl = response.Headers.Get("Location");
                     response.Close();
-                    reuest = (HttpWebRequest)WebRequest.Create(redirectUrl);
-                    reuest.Credentials = objNetworkCredential;
-                    response = (HttpWebResponse)reuest.GetResponse();
+                    request = (HttpWebRequest)WebRequest.Create(redirectUrl);
+                    request.Credentials = objNetworkCredential;
+                    response = (HttpWebResponse)request.GetResponse();
                     statusCode = response.StatusCode;
                 }
                 response.Close();
